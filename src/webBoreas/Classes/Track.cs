@@ -113,7 +113,7 @@ namespace webBoreas
                     tPath = 0;
                     tDt = 0;
                     
-                    if (Math.Abs(crDt - t_dt).Equals(0))
+                    if (curPoint.Date == nextPoint.Date)
                     {
                         curPoint = nextPoint;
                         i++;

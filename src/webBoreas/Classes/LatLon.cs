@@ -1,0 +1,8 @@
+namespace webBoreas
+{
+    public class LatLon
+    {
+        public float Lat;
+        public float Lon;
+    }
+}
