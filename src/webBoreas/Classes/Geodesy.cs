@@ -71,9 +71,8 @@ namespace webBoreas
                 double sinAlpha = cosU1 * cosU2 * sinLambda / sinSigma;
                 cosSqAlpha = 1 - sinAlpha * sinAlpha;
                 cos2SigmaM = cosSqAlpha == 0 ? 0 : cosSigma - 2 * sinU1 * sinU2 / cosSqAlpha;
-                double c = F / 16 * cosSqAlpha * (4 + F * (4 - 3 * cosSqAlpha));
                 prev = lambda;
-                lambda = l + (1 - c) * F * sinAlpha * (sigma + c * sinSigma * (cos2SigmaM + c * cosSigma * (-1 + 2 * cos2SigmaM * cos2SigmaM)));
+                lambda = l + LambdaCorrection(cosSqAlpha, sinAlpha, sigma, sinSigma, cosSigma, cos2SigmaM);
             }
             while (Math.Abs(lambda - prev) > 1e-12 && ++iterations < 200);
 
@@ -116,8 +115,7 @@ namespace webBoreas
             double tmp = sinU1 * sinSigma - cosU1 * cosSigma * cosAlpha1;
             double lat = Math.Atan2(sinU1 * cosSigma + cosU1 * sinSigma * cosAlpha1, (1 - F) * Math.Sqrt(sinAlpha * sinAlpha + tmp * tmp));
             double lambda = Math.Atan2(sinSigma * sinAlpha1, cosU1 * cosSigma - sinU1 * sinSigma * cosAlpha1);
-            double c = F / 16 * cosSqAlpha * (4 + F * (4 - 3 * cosSqAlpha));
-            double l = lambda - (1 - c) * F * sinAlpha * (sigma + c * sinSigma * (cos2SigmaM + c * cosSigma * (-1 + 2 * cos2SigmaM * cos2SigmaM)));
+            double l = lambda - LambdaCorrection(cosSqAlpha, sinAlpha, sigma, sinSigma, cosSigma, cos2SigmaM);
             double lon = (start.Longitude.Degrees + l * 180 / Math.PI + 540) % 360 - 180;
             return new GlobalCoordinates(new Angle(lat * 180 / Math.PI), new Angle(lon));
         }
@@ -127,6 +125,15 @@ namespace webBoreas
             double uSq = cosSqAlpha * (A * A - B * B) / (B * B);
             a = 1 + uSq / 16384 * (4096 + uSq * (-768 + uSq * (320 - 175 * uSq)));
             b = uSq / 1024 * (256 + uSq * (-128 + uSq * (74 - 47 * uSq)));
+        }
+
+        /// <summary>
+        /// Разность долготы на эллипсоиде и на вспомогательной сфере
+        /// </summary>
+        private static double LambdaCorrection(double cosSqAlpha, double sinAlpha, double sigma, double sinSigma, double cosSigma, double cos2SigmaM)
+        {
+            double c = F / 16 * cosSqAlpha * (4 + F * (4 - 3 * cosSqAlpha));
+            return (1 - c) * F * sinAlpha * (sigma + c * sinSigma * (cos2SigmaM + c * cosSigma * (-1 + 2 * cos2SigmaM * cos2SigmaM)));
         }
 
         private static double DeltaSigma(double b, double sinSigma, double cosSigma, double cos2SigmaM)
