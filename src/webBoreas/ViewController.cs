@@ -74,7 +74,7 @@ namespace webBoreas
     public GridZoneInfo[] Zones = new GridZoneInfo[3];
     public int[] CurrentFRCID;
 
-    private List<Tuple<double, double, string>> Depthes = new List<Tuple<double, double, string>>();
+    private List<Tuple<double, double, string>> Depths = new List<Tuple<double, double, string>>();
 
     private GdalRaster<float> currRaster;
 
@@ -254,10 +254,10 @@ namespace webBoreas
         FileName = GdalWarpPath,
         WindowStyle = ProcessWindowStyle.Hidden
       };
-      Process proecess = new Process { StartInfo = InfoForGdalProgram };
-      proecess.Start();
-      proecess.WaitForExit();
-      proecess.Close();
+      Process process = new Process { StartInfo = InfoForGdalProgram };
+      process.Start();
+      process.WaitForExit();
+      process.Close();
       return File.Exists(outputFileName);
     }
 
@@ -348,8 +348,8 @@ namespace webBoreas
       if ( pars == null ) return;
 
       RemoveImageLayer();
-      var fnme = CacheFileName(pars);
-      if ( !File.Exists(fnme) )
+      var fname = CacheFileName(pars);
+      if ( !File.Exists(fname) )
       {
         var buffer = await webClient.GetDataAsync(pars);
         if ( buffer == null ) return;
@@ -357,7 +357,7 @@ namespace webBoreas
         raster.SaveAs(webRasterPath);
         raster.Close();
         raster.Dispose();
-        RasterWarping(webRasterPath, fnme);
+        RasterWarping(webRasterPath, fname);
       }
 
       if ( currRaster != null )
@@ -365,7 +365,7 @@ namespace webBoreas
         currRaster.Close();
         currRaster.Dispose();
       }
-      currRaster = (GdalRaster<float>)DotSpatial.Data.Raster.Open(fnme);
+      currRaster = (GdalRaster<float>)DotSpatial.Data.Raster.Open(fname);
       var newLayer = _map.Layers.Add(currRaster);
       _map.Layers.Move(newLayer, 0);
       newLayer.Symbolizer.Scheme = Schemes[pars.DataType-1];
@@ -415,7 +415,7 @@ namespace webBoreas
       ((IFeatureSymbolizer)((PolygonLayer)WindLineLayer).Symbolizer).ScaleMode = ScaleMode.Geographic;
       var scheme = ((PolygonLayer)WindLineLayer).Symbology;
       scheme.Categories.Clear();
-      SetRotatedBarbForLine2(scheme);
+      SetWindBarbCategories(scheme);
 
       pl = new FeatureSet(FeatureType.Polygon);
       pl.Projection = _map.Projection;
@@ -434,7 +434,7 @@ namespace webBoreas
       ((IFeatureSymbolizer)((PolygonLayer)WaveLineLayer).Symbolizer).ScaleMode = ScaleMode.Geographic;
       scheme = ((PolygonLayer)WaveLineLayer).Symbology;
       scheme.Categories.Clear();
-      SetRotatedBarbForLine(scheme);
+      SetWaveBarbCategories(scheme);
 
       var fs = new FeatureSet(FeatureType.Point);
       fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
@@ -534,29 +534,29 @@ namespace webBoreas
       for (int i1 = 0; i1 < 10; i1++)
       {
         //solid
-        var color = VessPres[i1];
+        var color = VelocityColors[i1];
         var tmpSimpleStroke = new SimpleStroke { Color = Color.FromArgb(color.Item1, color.Item2, color.Item3), DashStyle = System.Drawing.Drawing2D.DashStyle.Solid, Width = 3 };
-        var tmpLineSimbol = new LineSymbolizer();
-        tmpLineSimbol.Strokes.Add(tmpSimpleStroke);
-        scheme.Categories.Add(new LineCategory(tmpLineSimbol));
+        var tmpLineSymbol = new LineSymbolizer();
+        tmpLineSymbol.Strokes.Add(tmpSimpleStroke);
+        scheme.Categories.Add(new LineCategory(tmpLineSymbol));
 
         //drop
         tmpSimpleStroke = new SimpleStroke { Color = Color.FromArgb(color.Item1, color.Item2, color.Item3), DashStyle = System.Drawing.Drawing2D.DashStyle.Dot, Width = 4 };
-        tmpLineSimbol = new LineSymbolizer();
-        tmpLineSimbol.Strokes.Add(tmpSimpleStroke);
-        scheme.Categories.Add(new LineCategory(tmpLineSimbol));
+        tmpLineSymbol = new LineSymbolizer();
+        tmpLineSymbol.Strokes.Add(tmpSimpleStroke);
+        scheme.Categories.Add(new LineCategory(tmpLineSymbol));
 
         //solidhighlight
         tmpSimpleStroke = new SimpleStroke { Color = Color.FromArgb(color.Item1, color.Item2, color.Item3), DashStyle = System.Drawing.Drawing2D.DashStyle.Solid, Width = 6 };
-        tmpLineSimbol = new LineSymbolizer();
-        tmpLineSimbol.Strokes.Add(tmpSimpleStroke);
-        scheme.Categories.Add(new LineCategory(tmpLineSimbol));
+        tmpLineSymbol = new LineSymbolizer();
+        tmpLineSymbol.Strokes.Add(tmpSimpleStroke);
+        scheme.Categories.Add(new LineCategory(tmpLineSymbol));
       }
       return scheme;
     }
 
 
-    private static void SetRotatedBarbForLine(IPolygonScheme scheme)
+    private static void SetWaveBarbCategories(IPolygonScheme scheme)
     {
       scheme.Categories.Add(new PolygonCategory(Color.AliceBlue, Color.AliceBlue, 1.0));
       scheme.Categories.Add(new PolygonCategory(Color.LightCyan, Color.LightBlue, 1.0));
@@ -569,7 +569,7 @@ namespace webBoreas
       scheme.Categories.Add(new PolygonCategory(Color.DarkRed, Color.DarkRed, 1.0));
     }
 
-    private static void SetRotatedBarbForLine2(IPolygonScheme scheme)
+    private static void SetWindBarbCategories(IPolygonScheme scheme)
     {
       scheme.Categories.Add(new PolygonCategory(Color.Green, Color.Green, 1.0));
       scheme.Categories.Add(new PolygonCategory(Color.GreenYellow, Color.GreenYellow, 1.0));
@@ -648,9 +648,9 @@ namespace webBoreas
         if (iCt > 9)
           iCt = 9;
 
-        int i1 = feature.properties.Backward == 0 && feature.properties.Status == -1 ? 0 : feature.properties.Backward == 1 && feature.properties.Status == -1 ? 1 : 2;
-        int i3 = i1 + 3 * iCt;
-        ResponseLayer.SetCategory(curFeature, ResponseLayer.Symbology.Categories[i3]);
+        int style = feature.properties.Backward == 0 && feature.properties.Status == -1 ? 0 : feature.properties.Backward == 1 && feature.properties.Status == -1 ? 1 : 2;
+        int category = style + 3 * iCt;
+        ResponseLayer.SetCategory(curFeature, ResponseLayer.Symbology.Categories[category]);
       }
 
       fs.InitializeVertices();
@@ -775,7 +775,7 @@ namespace webBoreas
         ClearDepth(false);
         CreateDepthLayer();
       }
-      foreach (var tupleValue in Depthes)
+      foreach (var tupleValue in Depths)
       {
         var p = new DotSpatial.Topology.Point(new Coordinate(tupleValue.Item1, tupleValue.Item2));
         DotSpatial.Data.IFeature feature = DepthPointLayer.FeatureSet.AddFeature(p);
@@ -807,7 +807,7 @@ namespace webBoreas
       _map.Refresh();
     }
 
-    public int getDepthFromBaeb(byte barb)
+    public int getDepthFromBarb(byte barb)
     {
       return 200 - barb * 2;
     }
@@ -848,15 +848,15 @@ namespace webBoreas
       var y = lat;
       Transform(ref x, ref y, EPSG4326, _map.Projection);
 
-      var dup = _map.ProjToPixel(new Coordinate(x, y));
+      var pixel = _map.ProjToPixel(new Coordinate(x, y));
       int s2 = (int)(8 / pw);
-      var cloudLeftTop = GetShiftedPoint(dup, -s2, 1);
-      var cloudTopRight = GetShiftedPoint(dup, 2, 1);
+      var cloudLeftTop = GetShiftedPoint(pixel, -s2, 1);
+      var cloudTopRight = GetShiftedPoint(pixel, 2, 1);
       var cloudTopRightEdge = GetShiftedPoint(cloudTopRight, 0, ph);
-      var cloudRightBottom = GetShiftedPoint(dup, s2, 0);
-      var cloudBottomRight = GetShiftedPoint(dup, 2, -ph);
+      var cloudRightBottom = GetShiftedPoint(pixel, s2, 0);
+      var cloudBottomRight = GetShiftedPoint(pixel, 2, -ph);
       var cloudBottomRightEdge = GetShiftedPoint(cloudBottomRight, 0, -ph);
-      var cloudBottomLeft = GetShiftedPoint(dup, -s2, -ph);
+      var cloudBottomLeft = GetShiftedPoint(pixel, -s2, -ph);
 
       var coordinates = new[]
       {
@@ -883,12 +883,12 @@ namespace webBoreas
       var y = lat;
       Transform(ref x, ref y, EPSG4326, _map.Projection);
 
-      var dup = _map.ProjToPixel(new Coordinate(x, y));
-      var toTheSouthEast = dup;
+      var pixel = _map.ProjToPixel(new Coordinate(x, y));
+      var toTheSouthEast = pixel;
       toTheSouthEast.X += 2 * pw;
-      var toTheNorthWest = dup;
+      var toTheNorthWest = pixel;
       toTheNorthWest.X -= 2 * pw;
-      var flag = dup;
+      var flag = pixel;
       flag.Y += pw;
       var toTheSouthEast1 = _map.PixelToProj(toTheSouthEast);
       var toTheNorthWest1 = _map.PixelToProj(toTheNorthWest);
@@ -907,20 +907,20 @@ namespace webBoreas
       var x = lon;
       var y = lat;
       Transform(ref x, ref y, EPSG4326, _map.Projection);
-      var dup = _map.ProjToPixel(new Coordinate(x, y));
-      var rightTop = dup;
+      var pixel = _map.ProjToPixel(new Coordinate(x, y));
+      var rightTop = pixel;
       rightTop.X += pw;
-      var topRight = dup;
+      var topRight = pixel;
       topRight.Y -= 2 * pw;
-      var top1 = dup;
+      var top1 = pixel;
       top1.Y += 2 * pw;
-      var leftBottom = dup;
+      var leftBottom = pixel;
       leftBottom.X -= pw;
       var toTopRight = _map.PixelToProj(rightTop);
       var toTop = _map.PixelToProj(topRight);
       var toTop1 = _map.PixelToProj(top1);
       var toLeftBottom = _map.PixelToProj(leftBottom);
-      var toCenter = _map.PixelToProj(dup);
+      var toCenter = _map.PixelToProj(pixel);
       var ls = new LineString(new[] { toTop, toTopRight, toTop1, toTopRight, toLeftBottom });
 
       double radAngle = angle / 180.0 * Math.PI;
@@ -931,23 +931,23 @@ namespace webBoreas
 
     private void SaveFeatures(MapPointLayer pl)
     {
-      Depthes.Clear();
+      Depths.Clear();
       foreach (var feature in pl.FeatureSet.Features)
       {
-        Depthes.Add(new Tuple<double, double, string>(feature.BasicGeometry.Coordinates[0].X,
+        Depths.Add(new Tuple<double, double, string>(feature.BasicGeometry.Coordinates[0].X,
           feature.BasicGeometry.Coordinates[0].Y, (string)feature.DataRow["Depth"]));
       }
     }
 
-    internal void ClearDepth(bool clrDepthes)
+    internal void ClearDepth(bool clrDepths)
     {
       if (DepthPointLayer != null)
       {
         DepthPointLayer.FeatureSet.Features.Clear();
         DepthLabelLayer.FeatureSet.Features.Clear();
         _map.Layers.Remove(DepthPointLayer);
-        if (clrDepthes)
-          Depthes.Clear();
+        if (clrDepths)
+          Depths.Clear();
       }
 
     }
@@ -1060,8 +1060,8 @@ namespace webBoreas
         return;
       }
 
-      GridZoneInfo gzOut = Zones[group];
-      var pars = new DataTaskParams(group == 2 ? 41 : group == 1 ? 9 : 6, frc.ID, 0, frc.FDate, gzOut);
+      GridZoneInfo zone = Zones[group];
+      var pars = new DataTaskParams(group == 2 ? 41 : group == 1 ? 9 : 6, frc.ID, 0, frc.FDate, zone);
       var fname = Path.Combine(RastersCachePath, $"{pars.DataType}{pars.ID_Frc}.dat");
 
       byte[][] buffer;
@@ -1078,14 +1078,14 @@ namespace webBoreas
       fs.Features.Clear();
       fs.Projection = _map.Projection;
 
-      long ice_sqare_num = 0;
-      while ( ice_sqare_num  < gzOut.Cols * gzOut.Rows )
+      long ice_square_num = 0;
+      while ( ice_square_num  < zone.Cols * zone.Rows )
       {
-        gzOut.GetPositionBySquareNumber(ice_sqare_num + 1, out int row, out int col);
+        zone.GetPositionBySquareNumber(ice_square_num + 1, out int row, out int col);
         if (buffer[row] != null)
         { 
           var barb = buffer[row][col];
-          gzOut.GetCoordsByIceSquareNumber(ice_sqare_num + 1, out double lat, out double lon);
+          zone.GetCoordsByIceSquareNumber(ice_square_num + 1, out double lat, out double lon);
           getSpeedAndDirectionFromBarb(barb, out int speed, out int direction, group == 2);
           if (speed > 0)
           {
@@ -1094,7 +1094,7 @@ namespace webBoreas
             layer.SetCategory(currfeature, GetScheme(group, speed));
           }
         }
-        ice_sqare_num += (int)(12 / scale);
+        ice_square_num += (int)(12 / scale);
       }
       _map.Refresh();
     }
@@ -1106,7 +1106,7 @@ namespace webBoreas
                                        CompLineLayer.Symbology.Categories[index];
     }
 
-    private static Tuple<int, int, int>[] VessPres = new Tuple<int, int, int>[]
+    private static Tuple<int, int, int>[] VelocityColors = new Tuple<int, int, int>[]
     {
       new Tuple<int, int, int>(0xa4, 0, 0),
       new Tuple<int, int, int>(0xb6, 0x19, 0x0a),
