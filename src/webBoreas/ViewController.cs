@@ -106,8 +106,7 @@ namespace webBoreas
       for (int i = 0; i < ThicknessColors.GetLength(0); i++)
       {
         Color tmpColor = Color.FromArgb(ThicknessColors[i, 0], ThicknessColors[i, 1], ThicknessColors[i, 2]);
-        var newcategory = new ColorCategory(i + 1, tmpColor);
-        Schemes[1].Categories.Add(newcategory);
+        Schemes[1].Categories.Add(new ColorCategory(i + 1, tmpColor));
       }
 
       Schemes[2] = new ColorScheme();
@@ -127,8 +126,7 @@ namespace webBoreas
       {
         SWM.Color c = (SWM.Color)SWM.ColorConverter.ConvertFromString(DepthColors[i]);
         Color color = Color.FromArgb(c.A, c.R, c.G, c.B);
-        var newcategory = new ColorCategory(i, color);
-        Schemes[6].Categories.Add(newcategory);
+        Schemes[6].Categories.Add(new ColorCategory(i, color));
       }
 
       Schemes[7] = new ColorScheme();
@@ -180,7 +178,7 @@ namespace webBoreas
       ret.NoDataValue = 0;
       ret.Xllcenter = zone.Lon0 + zone.Dx * 0.5;
       ret.Yllcenter = zone.Lat0 - (zone.Rows - 1) * zone.Dy - zone.Dy * 0.5;
-      ret.Projection = ProjectionInfo.FromEpsgCode(4326);
+      ret.Projection = EPSG4326;
       ret.Data = new float[ret.NumRows][];
 
       for (int i = 0; i < ret.NumRows; i++)
@@ -400,44 +398,44 @@ namespace webBoreas
       var wprh = Path.Combine(AppPath, @"Maps", "wprh.shp");
       var wprhSF = Shapefile.OpenFile(wprh);
       wprhSF.Reproject(_map.Projection);
-      var waterLayer = (IFeatureLayer)_map.Layers.Add(wprhSF);
+      var waterLayer = _map.Layers.Add(wprhSF);
       waterLayer.Symbolizer = new PolygonSymbolizer(Color.FromArgb(50, Color.Blue), Color.DarkGray);
 
       var wcst = Path.Combine(AppPath, @"Maps", "wcst.shp");
       coastlineSF = Shapefile.OpenFile(wcst);
       coastlineSF.Reproject(_map.Projection);
-      var coastlineLayer = (IFeatureLayer)_map.Layers.Add(coastlineSF);
+      var coastlineLayer = _map.Layers.Add(coastlineSF);
       coastlineLayer.Symbolizer = new PolygonSymbolizer(Color.Ivory, Color.LightGray);
 
       var pl = new FeatureSet(FeatureType.Polygon);
       pl.Projection = _map.Projection;
       WindLineLayer = (MapPolygonLayer)_map.Layers.Add(pl);
-      ((IFeatureSymbolizer)((PolygonLayer)WindLineLayer).Symbolizer).ScaleMode = ScaleMode.Geographic;
-      var scheme = ((PolygonLayer)WindLineLayer).Symbology;
+      WindLineLayer.Symbolizer.ScaleMode = ScaleMode.Geographic;
+      var scheme = WindLineLayer.Symbology;
       scheme.Categories.Clear();
       SetWindBarbCategories(scheme);
 
       pl = new FeatureSet(FeatureType.Polygon);
       pl.Projection = _map.Projection;
       CompLineLayer = (MapPolygonLayer)_map.Layers.Add(pl);
-      ((IFeatureSymbolizer)((PolygonLayer)CompLineLayer).Symbolizer).ScaleMode = ScaleMode.Geographic;
-      scheme = ((PolygonLayer)CompLineLayer).Symbology;
+      CompLineLayer.Symbolizer.ScaleMode = ScaleMode.Geographic;
+      scheme = CompLineLayer.Symbology;
       scheme.Categories.Clear();
       for (int i = 0; i < CompactingColors.Length; i++)
         scheme.Categories.Add(new PolygonCategory(CompactingColors[i], CompactingColors[i], 1.0));
 
-      ((PolygonLayer)CompLineLayer).ApplyScheme(scheme);
+      CompLineLayer.ApplyScheme(scheme);
 
       pl = new FeatureSet(FeatureType.Polygon);
       pl.Projection = _map.Projection;
       WaveLineLayer = (MapPolygonLayer)_map.Layers.Add(pl);
-      ((IFeatureSymbolizer)((PolygonLayer)WaveLineLayer).Symbolizer).ScaleMode = ScaleMode.Geographic;
-      scheme = ((PolygonLayer)WaveLineLayer).Symbology;
+      WaveLineLayer.Symbolizer.ScaleMode = ScaleMode.Geographic;
+      scheme = WaveLineLayer.Symbology;
       scheme.Categories.Clear();
       SetWaveBarbCategories(scheme);
 
       var fs = new FeatureSet(FeatureType.Point);
-      fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+      fs.Projection = EPSG4326;
       RequestLayer = (MapPointLayer)_map.Layers.Add(fs);
 
       var tmpscheme = RequestLayer.Symbology;
@@ -448,12 +446,12 @@ namespace webBoreas
       RequestLayer.ApplyScheme(tmpscheme);
 
       fs = new FeatureSet(FeatureType.Line);
-      fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+      fs.Projection = EPSG4326;
       ResponseLayer = (MapLineLayer)_map.Layers.Add(fs);
       ResponseLayer.ApplyScheme(ResponseLinesSymbolizer());
 
       fs = new FeatureSet(FeatureType.Point);
-      fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+      fs.Projection = EPSG4326;
       FrontLayer = (MapPointLayer)_map.Layers.Add(fs);
       var pscheme = FrontLayer.Symbology;
       pscheme.Categories.Clear();
@@ -469,7 +467,7 @@ namespace webBoreas
       FrontLayer.ApplyScheme(pscheme);
 
       fs = new FeatureSet(FeatureType.Line);
-      fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+      fs.Projection = EPSG4326;
       FrontSausageLayer = (MapLineLayer)_map.Layers.Add(fs);
       var lscheme = FrontSausageLayer.Symbology;
       lscheme.Categories.Clear();
@@ -485,7 +483,7 @@ namespace webBoreas
       FrontSausageLayer.ApplyScheme(lscheme);
 
       fs = new FeatureSet(FeatureType.Line);
-      fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+      fs.Projection = EPSG4326;
       FrontRpiLayer = (MapLineLayer)_map.Layers.Add(fs);
       var rlscheme = FrontRpiLayer.Symbology;
       rlscheme.Categories.Clear();
@@ -509,8 +507,7 @@ namespace webBoreas
     {
       var depthFS = new FeatureSet(FeatureType.Point);
       depthFS.Projection = _map.Projection;
-      var depthColumn = new DataColumn("Depth", typeof(string));
-      depthFS.DataTable.Columns.Add(depthColumn);
+      depthFS.DataTable.Columns.Add(new DataColumn("Depth", typeof(string)));
       DepthPointLayer = (MapPointLayer)_map.Layers.Add(depthFS);
       var pscheme = DepthPointLayer.Symbology;
       pscheme.Categories.Clear();
@@ -531,7 +528,7 @@ namespace webBoreas
       var scheme = ResponseLayer.Symbology;
       scheme.Categories.Clear();
 
-      for (int i1 = 0; i1 < 10; i1++)
+      for (int i1 = 0; i1 < VelocityColors.Length; i1++)
       {
         //solid
         var color = VelocityColors[i1];
@@ -602,7 +599,7 @@ namespace webBoreas
     public void ShowRequest(RouteSourceDataInfo r)
     {
       IFeatureSet fs = RequestLayer.FeatureSet;
-      fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+      fs.Projection = EPSG4326;
       
       int count = r.RoutePoints.GetLength(0);
 
@@ -629,7 +626,7 @@ namespace webBoreas
       }
 
       IFeatureSet fs = ResponseLayer.FeatureSet;
-      fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+      fs.Projection = EPSG4326;
 
       for (int i = 0; i < rr.features.Count-1; i++)
       {
@@ -677,7 +674,7 @@ namespace webBoreas
       {
         IFeatureSet fs = FrontLayer.FeatureSet;
         fs.Features.Clear();
-        fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+        fs.Projection = EPSG4326;
 
         for (int i = 0; i < state.Front.Length; i++)
         {
@@ -699,7 +696,7 @@ namespace webBoreas
         var pts = new List<Coordinate>();
         var fs = FrontSausageLayer.FeatureSet;
         fs.Features.Clear();
-        fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+        fs.Projection = EPSG4326;
 
         if (state.Sausage.Length!=0)
         {
@@ -709,7 +706,7 @@ namespace webBoreas
             pts.Add(new DotSpatial.Topology.Coordinate(point[0], point[1]));
           }
 
-          LineString ls =  new DotSpatial.Topology.LineString((new List<DotSpatial.Topology.Coordinate>(pts)));
+          LineString ls =  new DotSpatial.Topology.LineString(new List<DotSpatial.Topology.Coordinate>(pts));
           var feature = fs.AddFeature(ls);
           FrontSausageLayer.SetCategory(feature, FrontSausageLayer.Symbology.Categories[0]);
 
@@ -732,7 +729,7 @@ namespace webBoreas
       {
         var fs = FrontRpiLayer.FeatureSet;
         fs.Features.Clear();
-        fs.Projection = DotSpatial.Projections.ProjectionInfo.FromEpsgCode(4326);
+        fs.Projection = EPSG4326;
 
         for (int i = 1; i < state.Rpi.Length; i++)
         {
@@ -784,7 +781,6 @@ namespace webBoreas
       }
 
       var newFeature = DepthPointLayer.FeatureSet.AddFeature(new DotSpatial.Topology.Point(coor.X, coor.Y));
-      string s = "";
       int cat;
 
       if (depth == -1)
@@ -794,7 +790,7 @@ namespace webBoreas
       }
       else
       {
-        newFeature.DataRow["Depth"] = (depth == 200) ? (s + ">200") : (s + depth);
+        newFeature.DataRow["Depth"] = (depth == 200) ? ">200" : depth.ToString();
         cat = 0;
       }
 
@@ -814,15 +810,14 @@ namespace webBoreas
 
     public void getSpeedAndDirectionFromBarb(byte barb, out int speed, out int direction, bool isComp = false)
     {
-      int iTemp = Convert.ToInt32(barb);
-      direction = (iTemp % 24) * 15;
+      direction = (barb % 24) * 15;
       direction = direction + 90;
       if (direction > 360)
         direction = direction - 360;
-      speed = iTemp / 24;
+      speed = barb / 24;
     }
 
-    public Point GetShiftedPoint(Point p, int byX, int byY) { Point tmp = p; tmp.X += byX; tmp.Y += byY; return tmp; }
+    public Point GetShiftedPoint(Point p, int byX, int byY) { p.X += byX; p.Y += byY; return p; }
 
     internal DotSpatial.Topology.Point GetDepthPoint(double lat, double lon)
     {
@@ -849,7 +844,7 @@ namespace webBoreas
       Transform(ref x, ref y, EPSG4326, _map.Projection);
 
       var pixel = _map.ProjToPixel(new Coordinate(x, y));
-      int s2 = (int)(8 / pw);
+      int s2 = 8 / pw;
       var cloudLeftTop = GetShiftedPoint(pixel, -s2, 1);
       var cloudTopRight = GetShiftedPoint(pixel, 2, 1);
       var cloudTopRightEdge = GetShiftedPoint(cloudTopRight, 0, ph);
@@ -920,7 +915,6 @@ namespace webBoreas
       var toTop = _map.PixelToProj(topRight);
       var toTop1 = _map.PixelToProj(top1);
       var toLeftBottom = _map.PixelToProj(leftBottom);
-      var toCenter = _map.PixelToProj(pixel);
       var ls = new LineString(new[] { toTop, toTopRight, toTop1, toTopRight, toLeftBottom });
 
       double radAngle = angle / 180.0 * Math.PI;
@@ -1094,7 +1088,7 @@ namespace webBoreas
             layer.SetCategory(currfeature, GetScheme(group, speed));
           }
         }
-        ice_square_num += (int)(12 / scale);
+        ice_square_num += 12 / scale;
       }
       _map.Refresh();
     }
