@@ -17,7 +17,7 @@ namespace webBoreas
         public double[] RCS;
         public double[] RCIB;
 
-        public TrackPoint(double vel, DateTime date, double lat, double lon, double path, bool c, bool s, double[] rcs , double[] rcib)
+        public TrackPoint(double vel, DateTime date, double lat, double lon, double path, bool caravan, bool stern, double[] rcs , double[] rcib)
         {
             Lat = (float) lat;
             Lon = (float) lon;
@@ -25,8 +25,8 @@ namespace webBoreas
             Velocity = (float)vel;
 
             Date = date;
-            inCaravan = c;
-            Stern = s;
+            inCaravan = caravan;
+            Stern = stern;
 
         }
     }
@@ -46,12 +46,12 @@ namespace webBoreas
             double currentPeriod = 0;
             for (int i = 0; i < rr.features.Count; i++)
             {
-                Geojson.Properties2 points = rr.features[i].properties;
+                Geojson.Properties2 properties = rr.features[i].properties;
                 float[] coords = rr.features[i].geometry.coordinates;
-                currentPeriod += points.Period;
-                rs.Add(new TrackPoint(points.Velocity, rr.Departure.AddHours(currentPeriod), 
-                                      coords[1], coords[0], points.Distance, points.Status != -1, 
-                                      points.Backward == 1, null, null));
+                currentPeriod += properties.Period;
+                rs.Add(new TrackPoint(properties.Velocity, rr.Departure.AddHours(currentPeriod), 
+                                      coords[1], coords[0], properties.Distance, properties.Status != -1, 
+                                      properties.Backward == 1, null, null));
             }
             return rs;
         }
@@ -69,10 +69,10 @@ namespace webBoreas
         public List<TrackPoint> CalcEqualPeriodPoints(double dt)
         {
             List<TrackPoint> source = CreateTempTrack();
-            List<TrackPoint> rrr = new List<TrackPoint>();
+            List<TrackPoint> result = new List<TrackPoint>();
 
             TrackPoint curPoint = source.First();
-            rrr.Add(new TrackPoint(curPoint.Velocity, curPoint.Date, curPoint.Lat, curPoint.Lon, 0, curPoint.inCaravan, curPoint.Stern, curPoint.RCS, curPoint.RCIB));
+            result.Add(new TrackPoint(curPoint.Velocity, curPoint.Date, curPoint.Lat, curPoint.Lon, 0, curPoint.inCaravan, curPoint.Stern, curPoint.RCS, curPoint.RCIB));
             double crDt = dt;
             double tPath = 0;
             double tDt = 0;
@@ -106,8 +106,8 @@ namespace webBoreas
                     var gc3 = GeoCalculator.CalculateEndingGlobalCoordinates(gc1, gcv.Azimuth, t_path_dt * 1852);
 
                     curPoint = new TrackPoint(0, curPoint.Date.AddHours(crDt), gc3.Latitude.Degrees, gc3.Longitude.Degrees, tPath, curPoint.inCaravan, curPoint.Stern, curPoint.RCS, curPoint.RCIB);
-                    rrr.Last().Velocity = (float) (tPath / tDt);
-                    rrr.Add(curPoint);
+                    result.Last().Velocity = (float) (tPath / tDt);
+                    result.Add(curPoint);
 
                     crDt = dt;
                     tPath = 0;
@@ -133,7 +133,7 @@ namespace webBoreas
                 }
             }
 
-            TrackPoint lastPoint = rrr.Last();
+            TrackPoint lastPoint = result.Last();
             TrackPoint lastSource = source.Last();
 
             double last_path_nm = GeodesicDistance(lastPoint.Lat,
@@ -146,13 +146,13 @@ namespace webBoreas
 
 
                 lastPoint.Velocity = (float)crVel;
-                rrr.Add(new TrackPoint(0, lastPoint.Date.AddHours(last_dt), lastSource.Lat, lastSource.Lon, 
+                result.Add(new TrackPoint(0, lastPoint.Date.AddHours(last_dt), lastSource.Lat, lastSource.Lon, 
                                        last_path_nm, lastSource.inCaravan, 
                                        lastSource.Stern, lastSource.RCS, lastSource.RCIB));
             }
 
             source.Clear();
-            return rrr;
+            return result;
         }
     }
 }
