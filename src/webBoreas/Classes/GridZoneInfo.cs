@@ -58,14 +58,7 @@ namespace webBoreas
 
         public double Lat1 => Lat0 - ((Rows - 1) * Dy);
 
-        public double Lon1
-        {
-            get
-            {
-                double res = Lon0 + ((Cols - 1) * Dx);
-                return res;
-            }
-        }
+        public double Lon1 => Lon0 + ((Cols - 1) * Dx);
 
         public int Rows;
         public int Cols;
@@ -130,8 +123,7 @@ namespace webBoreas
             long col = (long)Math.Round((lon - Lon0) / Dx);
             if ((col < 0) || (col > (Cols - 1))) return -1;
 
-            long rs = row * Cols + col + 1;
-            return rs;
+            return row * Cols + col + 1;
         }
 
         public bool GetPositionBySquareNumber(long id_square, out int nRow, out int nCol)

@@ -23,8 +23,7 @@ namespace webBoreas
             if (mSplash == null) return;
             mSplash.Close();
 
-            if (mSplash is IDisposable)
-                (mSplash as IDisposable).Dispose();
+            (mSplash as IDisposable)?.Dispose();
         }
 
 
